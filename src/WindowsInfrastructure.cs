@@ -41,9 +41,10 @@ namespace TelveTix
 
         /// <summary>
         /// The SID identifies the current user. It is used both as the task principal and as part
-        /// of the default task name.
+        /// of the default task name. Where the runtime has no Windows SIDs (Mono on Linux), the user
+        /// name stands in.
         /// </summary>
-        public static string UserSid { get { return WindowsIdentity.GetCurrent().User.Value; } }
+        public static string UserSid { get { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } } }
         /// <summary>
         /// Dashes in the SID become underscores, giving each user on the machine a separate task
         /// name.
@@ -167,7 +168,10 @@ namespace TelveTix
         private static bool NotFound(COMException ex) { return ex.ErrorCode==unchecked((int)0x80070002) || ex.ErrorCode==unchecked((int)0x80041309); }
         private static dynamic OpenFolder(ComScope scope)
         {
-            Type type = Type.GetTypeFromProgID("Schedule.Service");
+            Type type;
+            // Without COM (Mono on Linux) the class of that name in this program stands in, if any.
+            try { type = Type.GetTypeFromProgID("Schedule.Service"); }
+            catch (NotImplementedException) { type = Type.GetType("Schedule.Service"); }
             if (type == null) throw new InvalidOperationException("Windows 작업 스케줄러를 찾을 수 없습니다.");
             dynamic service = scope.Add(Activator.CreateInstance(type));
             service.Connect();
