@@ -39,7 +39,7 @@ namespace TelveTix
             Controls.AddRange(new Control[] { surface, message, shutdown, sleep, label, minutes, primary });
             shutdown.Click += (sender, e) => { action = PowerAction.Shutdown; ShowState(state); };
             sleep.Click += (sender, e) => { action = PowerAction.Sleep; ShowState(state); };
-            minutes.ValueChanged += (sender, e) => ShowState(state);
+            minutes.ValueChanged += (sender, e) => UpdateDial();
             primary.Click += (sender, e) => Submit();
             timer.Tick += (sender, e) =>
             {
