@@ -16,8 +16,7 @@ namespace TelveTix
         {
             if (args.Length == 1 && args[0] == "--sleep-now")
             {
-                bool done = Application.SetSuspendState(PowerState.Suspend, false, false);
-                return done ? 0 : 1;
+                return Application.SetSuspendState(PowerState.Suspend, false, false) ? 0 : 1;
             }
             // Exit codes for the task scheduler: 0 ran, 2 RunScheduled returned false, 3 it threw.
             if (args.Length == 2 && args[0] == "--run-scheduled")
