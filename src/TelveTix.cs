@@ -466,7 +466,7 @@ namespace TelveTix
                 DateTime target = clock().AddSeconds(seconds);
                 // Rounds the target up to a whole second, so it is never earlier than now plus the
                 // delay. For example, 10:00:05.3 becomes 10:00:06.
-                target = new DateTime((target.Ticks + 9999999L) / 10000000L * 10000000L, DateTimeKind.Utc);
+                target = new DateTime((target.Ticks + TimeSpan.TicksPerSecond - 1) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
                 ScheduleState next = new ScheduleState
                 {
                     Token = Guid.NewGuid().ToString("N"), Action = action, Seconds = seconds,
