@@ -181,7 +181,7 @@ namespace TelveTix
             if (Glyph != "")
             {
                 Size textSize = TextRenderer.MeasureText(Text, Font, Size.Empty, TextFormatFlags.NoPadding);
-                float glyphWidth = 17f * g.DpiX / 96f;
+                float glyphWidth = 17f * scale;
                 // Centers the glyph, an 11 px gap and the text as one group. For example, with
                 // Width 200, text 60 and glyph 17, the glyph starts at 56.
                 float textLeft = (Width - textSize.Width - glyphWidth - 11f) / 2f;
