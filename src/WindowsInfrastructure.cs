@@ -128,7 +128,7 @@ namespace TelveTix
                 // The task is added to the scope only once GetTask succeeds. A missing task
                 // returns false without throwing.
                 try { task = scope.Add(folder.GetTask(TaskName)); }
-                catch (System.IO.FileNotFoundException) { return false; }
+                catch (FileNotFoundException) { return false; }
                 catch (COMException ex) { if (NotFound(ex)) return false; throw; }
                 if (!(bool)task.Enabled) return false;
                 // The task XML is parsed without a resolver, so no external entities or DTDs are
@@ -156,7 +156,7 @@ namespace TelveTix
                 // Deleting an absent task counts as success, so Delete can be called whether or
                 // not a schedule exists.
                 try { folder.DeleteTask(TaskName, 0); }
-                catch (System.IO.FileNotFoundException) { } // final successful state
+                catch (FileNotFoundException) { } // final successful state
                 catch (COMException ex) { if (!NotFound(ex)) throw; }
             }
         }
